@@ -77,7 +77,7 @@ class DiskCore
 	internal const Int32 SPDRP_CLASSGUID = 0x00000008;
 	internal const Int32 SPDRP_FRIENDLYNAME = 0x0000000C;
 
-	[DllImport("setupapi.dll")]
+	[DllImport("setupapi.dll", SetLastError = true)]
 	internal static extern IntPtr SetupDiGetClassDevs(ref Guid classGuid, Int32 enumerator, IntPtr hwndParent, Int32 flags);
 
 	[DllImport("setupapi.dll")]
