@@ -102,7 +102,7 @@ class DiskCore
 		internal Int32 cbSize = Marshal.SizeOf(typeof(SP_DEVICE_INTERFACE_DATA));
 		internal Guid interfaceClassGuid = Guid.Empty;
 		internal Int32 flags;
-		internal Int32 reserved;
+		internal IntPtr reserved;
 	}
 
 	[StructLayout(LayoutKind.Sequential)]
@@ -111,7 +111,7 @@ class DiskCore
 		internal Int32 cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
 		internal Guid classGuid = System.Guid.Empty;
 		internal Int32 devInst; 
-		internal Int32 reserved;
+		internal IntPtr reserved;
 	}
 
 	
@@ -188,7 +188,7 @@ class DiskCore
 		_deviceInfoSet = SetupDiGetClassDevs(ref _classGuid, 0, hwndParent, 
 			DIGCF_DEVICEINTERFACE | DIGCF_PRESENT);
 		// SetupDiGetClassDevs signals failure with INVALID_HANDLE_VALUE (-1), not with zero.
-		if (_deviceInfoSet.ToInt32() == INVALID_HANDLE_VALUE)
+		if (_deviceInfoSet.ToInt64() == INVALID_HANDLE_VALUE)
 			throw new Win32Exception(Marshal.GetLastWin32Error());
 	}
 

@@ -11,8 +11,9 @@
 #include <stdlib.h>
 #include <string.h>
 
-/* SP_DEVICE_INTERFACE_DATA (value: flags) and SP_DEVINFO_DATA (value: devInst) share a layout. */
-struct sp_data { int cbSize; unsigned char guid[16]; int value; int reserved; };
+/* SP_DEVICE_INTERFACE_DATA (value: flags) and SP_DEVINFO_DATA (value: devInst) share a layout; as in
+   Windows, reserved is pointer-sized and a cbSize other than the struct's size is refused. */
+struct sp_data { int cbSize; unsigned char guid[16]; int value; intptr_t reserved; };
 struct disk { int inst, parent; char *name, *desc; };
 struct snapshot { int count; struct disk *disks; unsigned char guid[16]; };
 
@@ -79,6 +80,11 @@ int SetupDiEnumDeviceInterfaces(intptr_t set, struct sp_data *devinfo, const uns
 	int index, struct sp_data *iface)
 {
 	struct snapshot *s = sets[set - 1];
+	if (iface->cbSize != sizeof *iface)
+	{
+		errno = 1784; /* ERROR_INVALID_USER_BUFFER */
+		return 0;
+	}
 	if (index >= s->count)
 	{
 		errno = 259; /* ERROR_NO_MORE_ITEMS */
@@ -92,6 +98,11 @@ int SetupDiEnumDeviceInterfaces(intptr_t set, struct sp_data *devinfo, const uns
 int SetupDiGetDeviceInterfaceDetail(intptr_t set, struct sp_data *iface, char *detail, int size,
 	int *required, struct sp_data *devinfo)
 {
+	if (devinfo && devinfo->cbSize != sizeof *devinfo)
+	{
+		errno = 1784; /* ERROR_INVALID_USER_BUFFER */
+		return 0;
+	}
 	if (devinfo)
 	{
 		memcpy(devinfo->guid, disk_class, 16);

@@ -44,6 +44,7 @@ public class MainFormTests
 	public void ListsOneButtonPerDisk()
 	{
 		WriteDisks(Disks);
+		// The stand-in refuses a struct whose cbSize is not its size in this process, as Windows does.
 		using (MainForm form = new MainForm())
 			Assert.Equal(new[] { "USB Flash Disk", "Card Reader", "Portable drive" }, Buttons(form));
 	}
