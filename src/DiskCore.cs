@@ -14,19 +14,19 @@ namespace TinyDiskRemover
 class DiskCore
 {
 	/// <summary>
-	/// A struct for storage of devide info.
+	/// A struct for storage of device info.
 	/// </summary>
 	public struct DevInfo
 	{
-		public DevInfo(string disk, string name, int inst)
+		public DevInfo(string friendlyName, string description, int inst)
 		{
-			Disk = disk;
-			Name = name;
+			FriendlyName = friendlyName;
+			Description = description;
 			devInst = inst;
 		}
 
-		public string Disk;
-		public string Name;
+		public string FriendlyName;
+		public string Description;
 		public int devInst;
 	}
 
@@ -238,12 +238,12 @@ class DiskCore
 			// Eject later asks the system to remove.
 			CM_Get_Parent(ref devInfoInst, devData.devInst, 0);
 
-			// The friendly name goes into DevInfo.Disk and the description into DevInfo.Name;
+			// The friendly name and the description;
 			// either is null when the device has no such property.
-			string ButtonName = GetProperty(devData, SPDRP_FRIENDLYNAME, null);
-			string VolumeLetter = GetProperty(devData, SPDRP_DEVICEDESC, null);
+			string FriendlyName = GetProperty(devData, SPDRP_FRIENDLYNAME, null);
+			string Description = GetProperty(devData, SPDRP_DEVICEDESC, null);
 
-			Result.Enqueue(new DevInfo(ButtonName, VolumeLetter, devInfoInst));
+			Result.Enqueue(new DevInfo(FriendlyName, Description, devInfoInst));
 
 			devIndex++;
 			continue;

@@ -38,7 +38,7 @@ class MainForm : Form
 				Int32 devInst = info.devInst;
 				Button button = new Button();
 				// The friendly name, or the description where the disk has none.
-				button.Text = info.Disk ?? info.Name;
+				button.Text = info.FriendlyName ?? info.Description;
 				button.AutoSize = true;
 				button.Click += delegate { DiskCore.Eject(devInst); ListDisks(); };
 				_panel.Controls.Add(button);
