@@ -45,7 +45,7 @@ class DiskCore
 		Int32 memberIndex,
 		SP_DEVICE_INTERFACE_DATA deviceInterfaceData);
 
-	[DllImport("setupapi.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+	[DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Auto)]
 	internal static extern bool SetupDiGetDeviceInterfaceDetail(
 		IntPtr deviceInfoSet,
 		SP_DEVICE_INTERFACE_DATA deviceInterfaceData,
@@ -183,9 +183,8 @@ class DiskCore
 	{
 		_classGuid = new Guid(DiskCore.GUID_DEVINTERFACE_DISK);
 
-		IntPtr hwndParent = System.IntPtr.Zero;
 		// Only present devices that expose the disk interface are listed.
-		_deviceInfoSet = SetupDiGetClassDevs(ref _classGuid, 0, hwndParent, 
+		_deviceInfoSet = SetupDiGetClassDevs(ref _classGuid, 0, IntPtr.Zero, 
 			DIGCF_DEVICEINTERFACE | DIGCF_PRESENT);
 		// SetupDiGetClassDevs signals failure with INVALID_HANDLE_VALUE (-1), not with zero.
 		if (_deviceInfoSet.ToInt64() == INVALID_HANDLE_VALUE)
@@ -246,7 +245,6 @@ class DiskCore
 			Result.Enqueue(new DevInfo(FriendlyName, Description, devInfoInst));
 
 			devIndex++;
-			continue;
 		}
 
 		return Result.ToArray();
@@ -263,7 +261,7 @@ class DiskCore
 	public void Dispose()
 	{
 		// Resetting the handle to zero makes a second call do nothing.
-		if ((_deviceInfoSet != IntPtr.Zero))
+		if (_deviceInfoSet != IntPtr.Zero)
 		{
 			SetupDiDestroyDeviceInfoList(_deviceInfoSet);
 			_deviceInfoSet = IntPtr.Zero;

@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Forms;
 
 namespace TinyDiskRemover
@@ -35,12 +34,11 @@ class MainForm : Form
 		{
 			foreach (DiskCore.DevInfo info in core.Get())
 			{
-				Int32 devInst = info.devInst;
 				Button button = new Button();
 				// The friendly name, or the description where the disk has none.
 				button.Text = info.FriendlyName ?? info.Description;
 				button.AutoSize = true;
-				button.Click += delegate { DiskCore.Eject(devInst); ListDisks(); };
+				button.Click += delegate { DiskCore.Eject(info.devInst); ListDisks(); };
 				_panel.Controls.Add(button);
 			}
 		}
