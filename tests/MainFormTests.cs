@@ -69,7 +69,7 @@ public class MainFormTests
 		DiskCore core = new DiskCore();
 		try
 		{
-			Assert.Equal(122, Assert.Throws<Win32Exception>(() => core.Get()).NativeErrorCode);
+			Assert.Equal(DiskCore.ERROR_INSUFFICIENT_BUFFER, Assert.Throws<Win32Exception>(() => core.Get()).NativeErrorCode);
 		}
 		finally
 		{
